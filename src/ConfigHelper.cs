@@ -64,4 +64,14 @@ namespace TelRecord
             }
         }
     }
+
+    /// <summary>
+    /// 配置表
+    /// </summary>
+    public class PubConfig
+    {
+        public string ConfigName { get; set; }
+        public string ConfigValue { get; set; }
+        public string DefaultValue { get; set; }
+    }
 }

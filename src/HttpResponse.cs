@@ -152,7 +152,7 @@ namespace TelRecord
             }
             else
             {
-                return new ApiResponse<T>();
+                return new ApiResponse<T>().Fail();
             }
         }
 
@@ -169,7 +169,7 @@ namespace TelRecord
             }
             else
             {
-                return new ApiResponse<T>();
+                return new ApiResponse<T>().Fail();
             }
         }
 
@@ -257,5 +257,14 @@ namespace TelRecord
         public bool Successful { get; set; }
         public string ErrMessage { get; set; } = string.Empty;
         public string Result { get; set; } = string.Empty;
+    }
+
+    /// <summary>
+    /// 返回状态码
+    /// </summary>
+    public enum ResponseCode
+    {
+        操作成功 = 0,
+        操作失败
     }
 }

@@ -75,7 +75,7 @@ namespace TelRecord
                     Directory.CreateDirectory("Log");
                 }
                 string path = DateTime.Now.ToString("yyyy-MM-dd") + ".log";
-                path = "Log\\" + path;
+                path = Path.Combine("Log", path);
                 FileStream fs;
                 if (File.Exists(path))
                 {
@@ -96,5 +96,27 @@ namespace TelRecord
             {
             }
         }
+    }
+
+    /// <summary>
+    /// 日志表
+    /// </summary>
+    public class WebLog
+    {
+        [Column(IsIdentity = true, IsPrimary = true)]
+        public int Id { get; set; }
+        public int Type { get; set; }
+        public string Remarks { get; set; }
+        public string UserID { get; set; }
+        public DateTime ChangeDate { get; set; }
+    }
+
+    /// <summary>
+    /// 日志类型
+    /// </summary>
+    public enum WebLogType
+    {
+        运行时错误,
+        请求日志
     }
 }

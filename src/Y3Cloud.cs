@@ -391,6 +391,97 @@ namespace TelRecord
         public List<TagRecordSdkModelV2> businessList { get; set; }
         public dynamic config { get; set; }
     }
+
+    /// <summary>
+    /// 方案的业务标签
+    /// </summary>
+    public class TagRecordSdkModelV2
+    {
+        public string tag { get; set; }
+        public string name { get; set; }
+    }
+
+    /// <summary>
+    /// 缓存写入的Oss供应商方案id
+    /// </summary>
+    public class CacheOssWriteSupplie
+    {
+        public long WriteSchemeId { get; set; }
+        /// <summary>
+        /// Unix seconds.
+        /// </summary>
+        public long SchemeExpiration { get; set; }
+    }
+
+    /// <summary>
+    /// 缓存Oss供应商的方案数据
+    /// </summary>
+    public class CacheOssSupplieInfo
+    {
+        public OssSupplierDataOutputV2 SchemeData { get; set; }
+        /// <summary>
+        /// Unix seconds.
+        /// </summary>
+        public long SchemeExpiration { get; set; }
+    }
+    #endregion
+
+    #region 工作手机数据结构
+    /// <summary>
+    /// 工作手机接口的一页数据
+    /// </summary>
+    public class WorkMobilePageResponse<T>
+    {
+        public long total { get; set; }
+        public List<T> list { get; set; }
+    }
+
+    /// <summary>
+    /// 通话记录
+    /// </summary>
+    public class BaseCallRecord
+    {
+        public string uniqueKey { get; set; }
+        public string caller { get; set; }
+        public string callee { get; set; }
+        public string startTime { get; set; }
+        /// <summary>
+        /// 通话时长(秒)
+        /// </summary>
+        public int duration { get; set; }
+        /// <summary>
+        /// 录音地址
+        /// </summary>
+        public string recordUrl { get; set; }
+    }
+    #endregion
+
+    #region 转文字数据结构
+    /// <summary>
+    /// 创建录音转文字任务的请求
+    /// </summary>
+    public class CreateRecTaskReq
+    {
+        public string uniqueKey { get; set; }
+        /// <summary>
+        /// 录音地址
+        /// </summary>
+        public string url { get; set; }
+    }
+
+    /// <summary>
+    /// 转文字任务的状态
+    /// </summary>
+    public class RecTaskResusltRep
+    {
+        public string taskId { get; set; }
+        public int status { get; set; }
+        /// <summary>
+        /// 识别出的文字
+        /// </summary>
+        public string result { get; set; }
+        public string errorMsg { get; set; }
+    }
     #endregion
 
 
