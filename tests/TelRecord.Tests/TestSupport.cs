@@ -46,6 +46,20 @@ namespace TelRecord.Tests
         }
 
         /// <summary>
+        /// The text of the newest WebLog row.
+        /// </summary>
+        public static string LastLogRemarks()
+        {
+            using (var connection = new SqliteConnection("Data Source=" + DatabaseFile))
+            using (var command = connection.CreateCommand())
+            {
+                connection.Open();
+                command.CommandText = "SELECT Remarks FROM WebLog ORDER BY Id DESC LIMIT 1";
+                return (string)command.ExecuteScalar();
+            }
+        }
+
+        /// <summary>
         /// A loopback port that nothing listens on.
         /// </summary>
         public static int FreePort()
