@@ -20,6 +20,11 @@ namespace Y3CloudStub
     /// </summary>
     public class Y3CloudServer
     {
+        /// <summary>
+        /// The task result route, with the double slash as the client sends it.
+        /// </summary>
+        private const string TaskResultPath = "/vas/api/txasr//preasrresult/";
+
         private readonly HttpListener listener = new HttpListener();
         private readonly JObject data;
         private readonly ConcurrentDictionary<string, DateTime> tokens = new ConcurrentDictionary<string, DateTime>();
@@ -93,9 +98,9 @@ namespace Y3CloudStub
             {
                 return Error(401, "未授权：令牌缺失、无效或已过期");
             }
-            if (request.HttpMethod == "GET" && path.StartsWith("/vas/api/txasr//preasrresult/"))
+            if (request.HttpMethod == "GET" && path.StartsWith(TaskResultPath))
             {
-                return TaskResult(path.Substring("/vas/api/txasr//preasrresult/".Length));
+                return TaskResult(path.Substring(TaskResultPath.Length));
             }
             if (request.HttpMethod != "POST")
             {

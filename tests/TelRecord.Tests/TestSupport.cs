@@ -34,15 +34,7 @@ namespace TelRecord.Tests
         /// </summary>
         public static void UpdateConfig(string name, string value)
         {
-            using (var connection = new SqliteConnection("Data Source=" + DatabaseFile))
-            using (var command = connection.CreateCommand())
-            {
-                connection.Open();
-                command.CommandText = "UPDATE PubConfig SET ConfigValue = $value WHERE ConfigName = $name";
-                command.Parameters.AddWithValue("$value", value);
-                command.Parameters.AddWithValue("$name", name);
-                command.ExecuteNonQuery();
-            }
+            Query("UPDATE PubConfig SET ConfigValue = $p0 WHERE ConfigName = $p1", value, name);
         }
 
         /// <summary>
@@ -50,12 +42,24 @@ namespace TelRecord.Tests
         /// </summary>
         public static string LastLogRemarks()
         {
+            return (string)Query("SELECT Remarks FROM WebLog ORDER BY Id DESC LIMIT 1");
+        }
+
+        /// <summary>
+        /// Runs SQL on the test database, the values as $p0, $p1, ..., and returns the first cell.
+        /// </summary>
+        private static object Query(string sql, params string[] values)
+        {
             using (var connection = new SqliteConnection("Data Source=" + DatabaseFile))
             using (var command = connection.CreateCommand())
             {
                 connection.Open();
-                command.CommandText = "SELECT Remarks FROM WebLog ORDER BY Id DESC LIMIT 1";
-                return (string)command.ExecuteScalar();
+                command.CommandText = sql;
+                for (int i = 0; i < values.Length; i++)
+                {
+                    command.Parameters.AddWithValue($"$p{i}", values[i]);
+                }
+                return command.ExecuteScalar();
             }
         }
 
