@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -137,11 +138,16 @@ namespace TelRecord
             {
                 if (item.Value.GetType().Name.Equals("JArray"))
                 {
-                    // Each array element is re-read as a dictionary, so an array of scalars
-                    // throws.
+                    // An object element is re-read as a dictionary; any other element is sent
+                    // as key[i].
                     var childList = JsonConvert.DeserializeObject<List<object>>(item.Value.ToString());
                     for (int i = 0; i < childList.Count; i++)
                     {
+                        if (!(childList[i] is JObject))
+                        {
+                            stringBuilder.Append(GetFormDataContent(new KeyValuePair<string, object>(i.ToString(), childList[i]), string.IsNullOrEmpty(preStr) ? item.Key : preStr + "[" + item.Key + "]"));
+                            continue;
+                        }
                         var value = JsonConvert.DeserializeObject<Dictionary<string, object>>(JsonConvert.SerializeObject(childList[i]));
                         foreach (KeyValuePair<string, object> keyValue in value)
                         {

@@ -54,9 +54,8 @@ namespace TelRecord
                     return "";
                 }
                 var peaUr = ConfigHelper.Get("APP_reconciliation_URL");
-                // Passed as a string, so Post writes it verbatim and the values are not
-                // URL-encoded.
-                string evn = HttpHelper.Post($"{peaUr}/connect/token", $"client_id={id}&grant_type=client_credentials&client_secret={evnKey}&scope={scope}", null, 30, "application/x-www-form-urlencoded");
+                // Passed as a string, so Post writes it verbatim; the values are URL-encoded here.
+                string evn = HttpHelper.Post($"{peaUr}/connect/token", $"client_id={HttpUtility.UrlEncode(id)}&grant_type=client_credentials&client_secret={HttpUtility.UrlEncode(evnKey)}&scope={HttpUtility.UrlEncode(scope)}", null, 30, "application/x-www-form-urlencoded");
                 if (string.IsNullOrWhiteSpace(evn)) {
                    LogHelper.Write(WebLogType.运行时错误, "请求计费云获取token没有返回值");
                     return "";

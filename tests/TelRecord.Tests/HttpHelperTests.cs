@@ -85,13 +85,13 @@ namespace TelRecord.Tests
         public void Post_SendsJsonNestedFormAndRawBodies()
         {
             var json = JObject.Parse(HttpHelper.Post(url, new { a = 1, b = "two" }));
-            var form = JObject.Parse(HttpHelper.Post(url, new { a = 1, b = new { c = "x y" }, d = new[] { new { e = 3 } } }, null, 30, "application/x-www-form-urlencoded"));
+            var form = JObject.Parse(HttpHelper.Post(url, new { a = 1, b = new { c = "x y" }, d = new[] { new { e = 3 } }, ids = new[] { 4, 5 } }, null, 30, "application/x-www-form-urlencoded"));
             var raw = JObject.Parse(HttpHelper.Post(url, "raw=1", new NameValueCollection { { "Content-Type", "text/plain" } }));
 
             Assert.Equal("POST", (string)json["method"]);
             Assert.Equal("application/json", (string)json["contentType"]);
             Assert.Equal("{\"a\":1,\"b\":\"two\"}", (string)json["body"]);
-            Assert.Equal("a=1&b[c]=x+y&d[0][e]=3", (string)form["body"]);
+            Assert.Equal("a=1&b[c]=x+y&d[0][e]=3&ids[0]=4&ids[1]=5", (string)form["body"]);
             Assert.Equal("text/plain", (string)raw["contentType"]);
             Assert.Equal("raw=1", (string)raw["body"]);
         }
