@@ -48,24 +48,24 @@ namespace TelRecord
                 // Missing credentials or any failure return "", and callers still send "Bearer "
                 // followed by that empty value.
                 var id = ConfigHelper.Get("APP_reconciliation_ID");
-                var evnKey = ConfigHelper.Get("APP_reconciliation_KEY");
-                if (string.IsNullOrWhiteSpace(id) || string.IsNullOrWhiteSpace(evnKey))
+                var secret = ConfigHelper.Get("APP_reconciliation_KEY");
+                if (string.IsNullOrWhiteSpace(id) || string.IsNullOrWhiteSpace(secret))
                 {
                     return "";
                 }
-                var peaUr = ConfigHelper.Get("APP_reconciliation_URL");
+                var baseUrl = ConfigHelper.Get("APP_reconciliation_URL");
                 // Passed as a string, so Post writes it verbatim; the values are URL-encoded here.
-                string evn = HttpHelper.Post($"{peaUr}/connect/token", $"client_id={HttpUtility.UrlEncode(id)}&grant_type=client_credentials&client_secret={HttpUtility.UrlEncode(evnKey)}&scope={HttpUtility.UrlEncode(scope)}", null, 30, "application/x-www-form-urlencoded");
-                if (string.IsNullOrWhiteSpace(evn)) {
+                string result = HttpHelper.Post($"{baseUrl}/connect/token", $"client_id={HttpUtility.UrlEncode(id)}&grant_type=client_credentials&client_secret={HttpUtility.UrlEncode(secret)}&scope={HttpUtility.UrlEncode(scope)}", null, 30, "application/x-www-form-urlencoded");
+                if (string.IsNullOrWhiteSpace(result)) {
                    LogHelper.Write(WebLogType.运行时错误, "请求计费云获取token没有返回值");
                     return "";
                 }
-                var token_result = Newtonsoft.Json.JsonConvert.DeserializeObject<Y3CloudToken>(evn);
+                var token_result = Newtonsoft.Json.JsonConvert.DeserializeObject<Y3CloudToken>(result);
                 // code defaults to 0 when the reply lacks it. Only an explicit non-zero code or a
                 // missing access_token fails.
                 if (token_result.code != 0 || string.IsNullOrEmpty(token_result.access_token))
                 {
-                    LogHelper.Write(WebLogType.运行时错误, $"请求计费云获取token返回失败，返回数据：{evn}");
+                    LogHelper.Write(WebLogType.运行时错误, $"请求计费云获取token返回失败，返回数据：{result}");
                     return "";
                 }
                 // Cached 180 seconds short of expiry so the token is not used in its last three
