@@ -124,7 +124,7 @@ namespace TelRecord
                 var response = Newtonsoft.Json.JsonConvert.DeserializeObject<ApiResponse<OssSupplierReadAndWrite>> (result);
                 // data is non-null even when the field is absent, because ApiResponse pre-creates
                 // it. Only an explicit null fails this check.
-                if (response.code == 0 && response.data != null)
+                if (response.code == ResponseCode.操作成功 && response.data != null)
                 {
                     cacheData = new CacheOssSupplieReadAndWrite();
                     cacheData.SupplierReadAndWrite = response.data;
@@ -196,7 +196,7 @@ namespace TelRecord
                 var response = Newtonsoft.Json.JsonConvert.DeserializeObject<ApiResponse<OssSupplierReadAndWrite>>(result);
                 // Unlike GetOssSupplierList, an empty reply here returns null with no stale
                 // fallback.
-                if (response.code == 0 && response.data != null && response.data.supportWrite.Count > 0)
+                if (response.code == ResponseCode.操作成功 && response.data != null && response.data.supportWrite.Count > 0)
                 {
                     //从写入的供应商中找到腾讯云的供应商
                     var provider = "TencentCloud";
@@ -250,7 +250,7 @@ namespace TelRecord
             if (!string.IsNullOrWhiteSpace(result))
             {
                 var response = Newtonsoft.Json.JsonConvert.DeserializeObject<ApiResponse<OssSupplierDataOutputV2>>(result);
-                if (response.code == 0 && response.data != null)
+                if (response.code == ResponseCode.操作成功 && response.data != null)
                 {
                     cacheData = new CacheOssSupplieInfo();
                     cacheData.SchemeData = response.data;
