@@ -131,7 +131,7 @@ namespace TelRecord
             if (string.IsNullOrEmpty(item.Value?.ToString()))
             {
 
-                stringBuilder.AppendFormat("{0}={1}", string.IsNullOrEmpty(preStr) ? item.Key : preStr + "[" + item.Key + "]", HttpUtility.UrlEncode((item.Value == null ? "" : item.Value.ToString()).ToString()));
+                stringBuilder.AppendFormat("{0}={1}", string.IsNullOrEmpty(preStr) ? item.Key : preStr + "[" + item.Key + "]", HttpUtility.UrlEncode(item.Value == null ? "" : item.Value.ToString()));
                 stringBuilder.Append("&");
             }
             else
@@ -165,7 +165,7 @@ namespace TelRecord
                 }
                 else
                 {
-                    stringBuilder.AppendFormat("{0}={1}", string.IsNullOrEmpty(preStr) ? item.Key : preStr + "[" + item.Key + "]", HttpUtility.UrlEncode((item.Value == null ? "" : item.Value.ToString()).ToString()));
+                    stringBuilder.AppendFormat("{0}={1}", string.IsNullOrEmpty(preStr) ? item.Key : preStr + "[" + item.Key + "]", HttpUtility.UrlEncode(item.Value == null ? "" : item.Value.ToString()));
                     stringBuilder.Append("&");
                 }
             }
@@ -207,7 +207,6 @@ namespace TelRecord
                 // callers cannot tell the status apart. This body is read without decompression.
                 using (WebResponse response = ex.Response)
                 {
-                    HttpWebResponse httpResponse = (HttpWebResponse)response;
                     using (Stream stream = response.GetResponseStream())
                     using (StreamReader reader = new StreamReader(stream))
                     {
@@ -283,7 +282,6 @@ namespace TelRecord
 
                 using (WebResponse response = ex.Response)
                 {
-                    HttpWebResponse httpResponse = (HttpWebResponse)response;
                     using (Stream stream = response.GetResponseStream())
                     using (StreamReader reader = new StreamReader(stream))
                     {
