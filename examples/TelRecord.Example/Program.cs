@@ -33,7 +33,7 @@ namespace TelRecord.Example
             {
                 var task = Y3CloudHelper.Preasrtxrec(new CreateRecTaskReq { uniqueKey = record.uniqueKey, url = record.recordUrl });
                 Print("Preasrtxrec", task);
-                if (task.code == 0)
+                if (task.code == ResponseCode.操作成功)
                 {
                     Print("GetPreasrresult", Y3CloudHelper.GetPreasrresult(task.data));
                 }
